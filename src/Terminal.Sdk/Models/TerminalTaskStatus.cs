@@ -1,0 +1,9 @@
+namespace Terminal.Sdk.Models
+{
+    public enum TerminalTaskStatus
+    {
+        InProcess,
+        Success,
+        Failed
+    }
+}
