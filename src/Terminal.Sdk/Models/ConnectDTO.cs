@@ -15,6 +15,6 @@ namespace Terminal.Sdk.Models
         public ComponentConfig Config { get; set; }
 
         [JsonProperty("tasks")]
-        public TerminalTask[] Tasks { get; set; } = Array.Empty<TerminalTask>();
+        public TerminalTask<object>[] Tasks { get; set; } = Array.Empty<TerminalTask<object>>();
     }
 }

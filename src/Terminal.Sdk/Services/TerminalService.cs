@@ -238,7 +238,7 @@ namespace Terminal.Sdk.Services
                 Attributes = GetUpdateAttributes()
             };
 
-            var url = $"{_settings.Server}/api/v1/terminals/{terminalId}/components/{componentName}/сonnect";
+            var url = $"{_settings.Server}/api/v1/terminals/{terminalId}/components/{componentName}/connect";
 
             using (var client = new HttpClient())
             using (var request = new HttpRequestMessage(HttpMethod.Put, url))
@@ -256,8 +256,10 @@ namespace Terminal.Sdk.Services
                         .ToList().ForEach(item =>
                     {
                         var taskMessage = JsonConvert.SerializeObject(
-                           new { method = "create_task", data = content }
+                           new { method = "create_task", data = item }
                         );
+
+                        _received.OnNext(taskMessage);
                     });
 
                     var configMessage = result?.Config;
