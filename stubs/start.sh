@@ -16,7 +16,7 @@ wait_for() {
 }
 
 if ! answers 5672; then
-  pgrep -x beam.smp >/dev/null || rabbitmq-server -detached
+  rabbitmq-server -detached
   wait_for 5672 rabbitmq-server
 fi
 
