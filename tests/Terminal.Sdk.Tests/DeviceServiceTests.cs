@@ -4,8 +4,10 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using Microsoft.Win32;
 using Newtonsoft.Json;
 using Serilog;
+using Terminal.Sdk.Interfaces;
 using Terminal.Sdk.Services;
 using Xunit;
 
@@ -29,7 +31,7 @@ namespace Terminal.Sdk.Tests
             {
                 ["Win32_SystemEnclosure"] = new object[] { new { Manufacturer = "Kiosk Works", SerialNumber = "ENC-1" } },
                 ["Win32_ComputerSystem"] = new object[] { new { Manufacturer = "Kiosk Works", Model = "KW-200", TotalPhysicalMemory = 8589934592 } },
-                ["Win32_OperatingSystem"] = new object[] { new { SerialNumber = "OS-1", BuildNumber = "19044" } },
+                ["Win32_OperatingSystem"] = new object[] { new { Caption = "Windows 10 IoT", SerialNumber = "OS-1", BuildNumber = "19044" } },
                 ["Win32_DiskDrive"] = new object[]
                 {
                     new { MediaType = "Removable Media", SerialNumber = "USB-1", Model = "Flash" },
@@ -44,6 +46,18 @@ namespace Terminal.Sdk.Tests
             }
 
             File.WriteAllText(_machineFile, JsonConvert.SerializeObject(machine));
+        }
+
+        /// <summary>A registry that a process without the rights to it sees.</summary>
+        private class FailingRegistryService : IRegistryService
+        {
+            public object Read(string key, object value) => throw new UnauthorizedAccessException();
+
+            public string Read(string key, string value) => throw new UnauthorizedAccessException();
+
+            public void Write(string key, object value, RegistryValueKind kind) => throw new UnauthorizedAccessException();
+
+            public void Write(string key, string value) => throw new UnauthorizedAccessException();
         }
 
         private static string Sha256Base64(string text)
@@ -77,6 +91,7 @@ namespace Terminal.Sdk.Tests
             Assert.Equal("ENC-1", _deviceService.GetDeviceSystemEnclosure().SerialNumber);
             Assert.Equal("8589934592", _deviceService.GetDeviceComputerSystem().TotalPhysicalMemory);
             Assert.Equal("19044", _deviceService.GetDeviceOperatingSystem().BuildNumber);
+            Assert.Equal("Windows 10 IoT", _deviceService.GetDeviceOperatingSystem().OperatingSystem);
             Assert.Equal("Flash", _deviceService.GetDeviceDiskDrive().Model);
             Assert.Equal("KW BIOS", _deviceService.GetDeviceBIOS().Manufacturer);
         }
@@ -115,6 +130,14 @@ namespace Terminal.Sdk.Tests
 
             Assert.Equal(hash, _deviceService.GetDeviceHash());
             Assert.Equal(Sha256Base64(_registryService.Read("DeviceKey", string.Empty)), hash);
+        }
+
+        [Fact]
+        public void DeviceHashIsEmptyWhenTheRegistryFails()
+        {
+            var deviceService = new DeviceService(Log.Logger, new FailingRegistryService());
+
+            Assert.Equal(string.Empty, deviceService.GetDeviceHash());
         }
 
         [Fact]

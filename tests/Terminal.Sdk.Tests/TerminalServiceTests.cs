@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -117,6 +119,19 @@ namespace Terminal.Sdk.Tests
             throw new TimeoutException($"nobody consumes {queueName}");
         }
 
+        /// <summary>Publishes into the component's queue what a broken sender may send: text that is no JSON, a message without data.</summary>
+        private void PublishBrokenMessages(string method)
+        {
+            using (var connection = new ConnectionFactory { HostName = "127.0.0.1" }.CreateConnection())
+            using (var channel = connection.CreateModel())
+            {
+                foreach (var body in new[] { "not json", $"{{\"method\":\"{method}\"}}" })
+                {
+                    channel.BasicPublish("", $"{_settings.TerminalId}-{_settings.ComponentKey}", null, Encoding.UTF8.GetBytes(body));
+                }
+            }
+        }
+
         private static T Wait<T>(TaskCompletionSource<T> received)
         {
             Assert.True(received.Task.Wait(Timeout), "nothing received");
@@ -147,6 +162,7 @@ namespace Terminal.Sdk.Tests
 
             Assert.Equal("stored", Wait(atConnect));
             WaitForConsumer();
+            PublishBrokenMessages("update_config");
             await PutConfigAsync("put later");
             Assert.Equal("put later", Wait(later));
         }
@@ -177,6 +193,7 @@ namespace Terminal.Sdk.Tests
                 service.TaskCompleteAsync(task.Id, TerminalTaskStatus.Success, task.Payload, file).Wait();
             });
             WaitForConsumer();
+            PublishBrokenMessages("create_task");
 
             var stored = await WaitForTaskDoneAsync(await PostTaskAsync("echo", new { text = "hello" }));
 
@@ -215,12 +232,58 @@ namespace Terminal.Sdk.Tests
         }
 
         [Fact]
+        public void ConnectIsRetriedUntilTheServerAnswers()
+        {
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var settings = new TerminalSdkSettings
+            {
+                Server = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}",
+                TerminalId = _settings.TerminalId,
+                ComponentKey = _settings.ComponentKey
+            };
+            port.Stop();
+            var received = new TaskCompletionSource<string>();
+
+            using (var server = new HttpListener())
+            {
+                server.Prefixes.Add(settings.Server + "/");
+                server.Start();
+                var service = new TerminalService(Log.Logger, settings);
+                service.OnConfigUpdated<Config>(config => received.TrySetResult(config.Mode));
+
+                AnswerConnect(server, HttpStatusCode.ServiceUnavailable, new { });
+                AnswerConnect(server, HttpStatusCode.OK, new
+                {
+                    rabbit_mq_config = new { host = "127.0.0.1", port = 5672, user = "guest", password = "guest", vhost = "/" },
+                    config = new { key = settings.ComponentKey, data = new { mode = "after the retry" } }
+                });
+
+                Assert.Equal("after the retry", Wait(received));
+            }
+        }
+
+        private static void AnswerConnect(HttpListener server, HttpStatusCode status, object answer)
+        {
+            var request = server.GetContextAsync();
+            Assert.True(request.Wait(Timeout), "no connect request");
+            var body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(answer));
+
+            using (var response = request.Result.Response)
+            {
+                response.StatusCode = (int)status;
+                response.OutputStream.Write(body, 0, body.Length);
+            }
+        }
+
+        [Fact]
         public async Task TaskInProcessAtConnectReachesItsHandler()
         {
             var task = await PostTaskAsync("echo", new { text = "pending" });
             var received = new TaskCompletionSource<TerminalTask<Payload>>();
 
             var service = new TerminalService(Log.Logger, _settings);
+            WaitForConsumer();
             service.OnTaskCreated<Payload>("echo", item => received.TrySetResult(item));
 
             var handled = Wait(received);

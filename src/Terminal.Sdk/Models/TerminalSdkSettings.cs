@@ -11,6 +11,6 @@ namespace Terminal.Sdk.Models
 
         public string ComponentKey { get; set; } = string.Empty;
 
-        public Dictionary<string, string> Attributes { get; set; }
+        public Dictionary<string, string> Attributes { get; set; } = new Dictionary<string, string>();
     }
 }

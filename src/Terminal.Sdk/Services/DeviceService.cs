@@ -72,6 +72,11 @@ namespace Terminal.Sdk.Services
                 var emptyRegDeveceKey = Guid.Empty;
                 var regestryDeviceKey = TryGetRegestryDeviceKey(emptyRegDeveceKey.ToString());
 
+                if (regestryDeviceKey == emptyRegDeveceKey.ToString())
+                {
+                    return string.Empty;
+                }
+
                 var bytes = Encoding.UTF8.GetBytes(regestryDeviceKey);
                 var sha256 = new SHA256Managed();
                 var hashString = Convert.ToBase64String(sha256.ComputeHash(bytes));
@@ -222,7 +227,7 @@ namespace Terminal.Sdk.Services
         {
             return TryGetDevice("Win32_OperatingSystem", device => new DeviceOperatingSystem
             {
-                OperatingSystem = device.TryGetValue("OperatingSystem", _logger)?.ToString(),
+                OperatingSystem = device.TryGetValue("Caption", _logger)?.ToString(),
                 Organization = device.TryGetValue("Organization", _logger)?.ToString(),
                 BuildNumber = device.TryGetValue("BuildNumber", _logger)?.ToString(),
                 RegisteredUser = device.TryGetValue("RegisteredUser", _logger)?.ToString(),

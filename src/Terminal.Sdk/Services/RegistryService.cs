@@ -21,10 +21,10 @@ namespace Terminal.Sdk.Services
                 
             using (RegistryKey hklm = Registry.LocalMachine)
             {
-                using (RegistryKey software = hklm.CreateSubKey(@"SOFTWARE\WOW6432Node\BraleRia\UpdateSystem"))
+                using (RegistryKey software = hklm.OpenSubKey(@"SOFTWARE\WOW6432Node\BraleRia\UpdateSystem"))
                 {
-                    regestryValue = software.GetValue(key, value);
-                    software.Flush();
+                    regestryValue = software?.GetValue(key, value) ?? value;
+                    software?.Flush();
                 }
 
                 hklm.Flush();

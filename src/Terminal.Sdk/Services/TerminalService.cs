@@ -20,9 +20,11 @@ namespace Terminal.Sdk.Services
     {
         #region Fields
 
+        private static readonly TimeSpan ReconnectDelay = TimeSpan.FromSeconds(5);
+
         private readonly ILogger _logger;
         private readonly TerminalSdkSettings _settings;
-        private readonly Subject<string> _received;
+        private readonly ReplaySubject<string> _received;
 
         private IConnection _connection;
         private IModel _channel;
@@ -36,38 +38,46 @@ namespace Terminal.Sdk.Services
         {
             _logger = logger;
             _settings = settings;
-            _received = new Subject<string>();
+            _received = new ReplaySubject<string>();
 
             Task.Run(async () =>
             {
-                try
+                ConnectDTO connectionResult = null;
+
+                while (true)
                 {
-                    var terminalId = _settings.TerminalId;
-                    var componentName = _settings.ComponentKey;
-                    var queueName = $"{terminalId}-{componentName}";
-
-                    var connectionResult = await ConnectAsync(terminalId, componentName);
-
-                    var factory = new ConnectionFactory
+                    try
                     {
-                        HostName = connectionResult.RabbitMqConfig.Host,
-                        VirtualHost = connectionResult.RabbitMqConfig.Vhost,
-                        Port = connectionResult.RabbitMqConfig.Port,
-                        UserName = connectionResult.RabbitMqConfig.User,
-                        Password = connectionResult.RabbitMqConfig.Password
-                    };
+                        var terminalId = _settings.TerminalId;
+                        var componentName = _settings.ComponentKey;
+                        var queueName = $"{terminalId}-{componentName}";
 
-                    _connection = factory.CreateConnection();
+                        connectionResult = connectionResult ?? await ConnectAsync(terminalId, componentName);
 
-                    _channel = _connection.CreateModel();
-                    _channel.QueueDeclare(queueName, true, false, true, null);
-                    _consumer = new EventingBasicConsumer(_channel);
-                    _consumer.Received += OnReceived;
-                    _channel.BasicConsume(queueName, false, _consumer);
-                }
-                catch (Exception ex)
-                {
-                    _logger.Error(ex, ex.Message);
+                        var factory = new ConnectionFactory
+                        {
+                            HostName = connectionResult.RabbitMqConfig.Host,
+                            VirtualHost = connectionResult.RabbitMqConfig.Vhost,
+                            Port = connectionResult.RabbitMqConfig.Port,
+                            UserName = connectionResult.RabbitMqConfig.User,
+                            Password = connectionResult.RabbitMqConfig.Password
+                        };
+
+                        _connection = factory.CreateConnection();
+
+                        _channel = _connection.CreateModel();
+                        _channel.QueueDeclare(queueName, true, false, true, null);
+                        _consumer = new EventingBasicConsumer(_channel);
+                        _consumer.Received += OnReceived;
+                        _channel.BasicConsume(queueName, false, _consumer);
+                        return;
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.Error(ex, ex.Message);
+                        _connection?.Dispose();
+                        await Task.Delay(ReconnectDelay);
+                    }
                 }
             });
         }
@@ -81,7 +91,8 @@ namespace Terminal.Sdk.Services
         {
             _received
                 .AsObservable()
-                .Where(text => JsonConvert.DeserializeObject<TerminalMessage>(text).Method == "update_config")
+                .Where(text => TryDeserialize<TerminalMessage>(text)?.Method == "update_config")
+                .Where(text => TryDeserialize<TerminalMessage<UpdateConfig<TConfig>>>(text)?.Data != null)
                 .Select(text => JsonConvert.DeserializeObject<TerminalMessage<UpdateConfig<TConfig>>>(text).Data.Data)
                 .Subscribe(item =>
                 {
@@ -94,9 +105,9 @@ namespace Terminal.Sdk.Services
             where TPayload : class
         {
             _received.AsObservable()
-                .Where(text => JsonConvert.DeserializeObject<TerminalMessage>(text).Method == "create_task" )
+                .Where(text => TryDeserialize<TerminalMessage>(text)?.Method == "create_task" )
                 .Where(text => 
-                    JsonConvert.DeserializeObject<TerminalMessage<TerminalTask>>(text).Data.Method == methodName
+                    TryDeserialize<TerminalMessage<TerminalTask>>(text)?.Data?.Method == methodName
                 )
                 .Subscribe(async text =>
                 {
@@ -223,6 +234,19 @@ namespace Terminal.Sdk.Services
         #endregion Public Methods
 
         #region Private Methods
+        private static TMessage TryDeserialize<TMessage>(string text)
+            where TMessage : class
+        {
+            try
+            {
+                return JsonConvert.DeserializeObject<TMessage>(text);
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
+        }
+
         private UpdateAttributeBody[] GetUpdateAttributes()
         {
             return _settings.Attributes
