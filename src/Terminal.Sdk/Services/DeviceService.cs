@@ -48,10 +48,10 @@ namespace Terminal.Sdk.Services
 
                 int seed = hashString.GetHashCode();
                 var rand = new Random(seed);
-                var bytes2 = new byte[16];
-                rand.NextBytes(bytes2);
+                var guidBytes = new byte[16];
+                rand.NextBytes(guidBytes);
 
-                return new Guid(bytes2);
+                return new Guid(guidBytes);
             }
             catch (Exception e)
             {
@@ -98,8 +98,7 @@ namespace Terminal.Sdk.Services
                 var bytes = Encoding.UTF8.GetBytes(bios);
                 var sha256 = new SHA256Managed();
                 var hash = sha256.ComputeHash(bytes);
-                var guid = Convert.ToBase64String(hash);
-                return guid;
+                return Convert.ToBase64String(hash);
             }
             catch (Exception e)
             {
@@ -112,7 +111,7 @@ namespace Terminal.Sdk.Services
         {
             try
             {
-                var queryString = $"SELECT SerialNumber FROM Win32_BIOS";
+                var queryString = "SELECT SerialNumber FROM Win32_BIOS";
 
                 return TryGetSerialNumber(queryString);
             }
@@ -151,7 +150,7 @@ namespace Terminal.Sdk.Services
         {
             try
             {
-                var queryString = $"SELECT SerialNumber FROM Win32_DiskDrive WHERE MediaType='Fixed hard disk media'";
+                var queryString = "SELECT SerialNumber FROM Win32_DiskDrive WHERE MediaType='Fixed hard disk media'";
 
                 return TryGetSerialNumber(queryString);
             }
@@ -188,12 +187,12 @@ namespace Terminal.Sdk.Services
         {
             return TryGetDevice("Win32_Processor", device => new DeviceProcessor
             {
-                Caption = device.TryGetValue("Caption", _logger)?.ToString(),
-                DeviceID = device.TryGetValue("DeviceID", _logger)?.ToString(),
-                Manufacturer = device.TryGetValue("Manufacturer", _logger)?.ToString(),
-                MaxClockSpeed = device.TryGetValue("MaxClockSpeed", _logger)?.ToString(),
-                Name = device.TryGetValue("Name", _logger)?.ToString(),
-                SocketDesignation = device.TryGetValue("SocketDesignation", _logger)?.ToString(),
+                Caption = device.TryGetValue("Caption", _logger),
+                DeviceID = device.TryGetValue("DeviceID", _logger),
+                Manufacturer = device.TryGetValue("Manufacturer", _logger),
+                MaxClockSpeed = device.TryGetValue("MaxClockSpeed", _logger),
+                Name = device.TryGetValue("Name", _logger),
+                SocketDesignation = device.TryGetValue("SocketDesignation", _logger),
             });
         }
 
@@ -201,12 +200,12 @@ namespace Terminal.Sdk.Services
         {
             return TryGetDevice("Win32_SystemEnclosure", device => new DeviceSystemEnclosure
             {
-                Manufacturer = device.TryGetValue("Manufacturer", _logger)?.ToString(),
-                Model = device.TryGetValue("Model", _logger)?.ToString(),
-                LockPresent = device.TryGetValue("LockPresent", _logger)?.ToString(),
-                SerialNumber = device.TryGetValue("SerialNumber", _logger)?.ToString(),
-                SMBIOSAssetTag = device.TryGetValue("SMBIOSAssetTag", _logger)?.ToString(),
-                SecurityStatus = device.TryGetValue("SecurityStatus", _logger)?.ToString(),
+                Manufacturer = device.TryGetValue("Manufacturer", _logger),
+                Model = device.TryGetValue("Model", _logger),
+                LockPresent = device.TryGetValue("LockPresent", _logger),
+                SerialNumber = device.TryGetValue("SerialNumber", _logger),
+                SMBIOSAssetTag = device.TryGetValue("SMBIOSAssetTag", _logger),
+                SecurityStatus = device.TryGetValue("SecurityStatus", _logger),
             });
         }
 
@@ -214,12 +213,12 @@ namespace Terminal.Sdk.Services
         {
             return TryGetDevice("Win32_ComputerSystem", device => new DeviceComputerSystem
             {
-                Domain = device.TryGetValue("Domain", _logger)?.ToString(),
-                Manufacturer = device.TryGetValue("Manufacturer", _logger)?.ToString(),
-                Model = device.TryGetValue("Model", _logger)?.ToString(),
-                Name = device.TryGetValue("Name", _logger)?.ToString(),
-                PrimaryOwnerName = device.TryGetValue("PrimaryOwnerName", _logger)?.ToString(),
-                TotalPhysicalMemory = device.TryGetValue("TotalPhysicalMemory", _logger)?.ToString()
+                Domain = device.TryGetValue("Domain", _logger),
+                Manufacturer = device.TryGetValue("Manufacturer", _logger),
+                Model = device.TryGetValue("Model", _logger),
+                Name = device.TryGetValue("Name", _logger),
+                PrimaryOwnerName = device.TryGetValue("PrimaryOwnerName", _logger),
+                TotalPhysicalMemory = device.TryGetValue("TotalPhysicalMemory", _logger)
             });
         }
 
@@ -227,12 +226,12 @@ namespace Terminal.Sdk.Services
         {
             return TryGetDevice("Win32_OperatingSystem", device => new DeviceOperatingSystem
             {
-                OperatingSystem = device.TryGetValue("Caption", _logger)?.ToString(),
-                Organization = device.TryGetValue("Organization", _logger)?.ToString(),
-                BuildNumber = device.TryGetValue("BuildNumber", _logger)?.ToString(),
-                RegisteredUser = device.TryGetValue("RegisteredUser", _logger)?.ToString(),
-                SerialNumber = device.TryGetValue("SerialNumber", _logger)?.ToString(),
-                Version = device.TryGetValue("Version", _logger)?.ToString()
+                OperatingSystem = device.TryGetValue("Caption", _logger),
+                Organization = device.TryGetValue("Organization", _logger),
+                BuildNumber = device.TryGetValue("BuildNumber", _logger),
+                RegisteredUser = device.TryGetValue("RegisteredUser", _logger),
+                SerialNumber = device.TryGetValue("SerialNumber", _logger),
+                Version = device.TryGetValue("Version", _logger)
             });
         }
 
@@ -240,12 +239,12 @@ namespace Terminal.Sdk.Services
         {
             return TryGetDevice("Win32_DiskDrive", device => new DeviceDiskDrive
             {
-                Partitions = device.TryGetValue("Partitions", _logger)?.ToString(),
-                DeviceID = device.TryGetValue("DeviceID", _logger)?.ToString(),
-                Model = device.TryGetValue("Model", _logger)?.ToString(),
-                Size = device.TryGetValue("Size", _logger)?.ToString(),
-                Caption = device.TryGetValue("Caption", _logger)?.ToString(),
-                SerialNumber = device.TryGetValue("SerialNumber", _logger)?.ToString()
+                Partitions = device.TryGetValue("Partitions", _logger),
+                DeviceID = device.TryGetValue("DeviceID", _logger),
+                Model = device.TryGetValue("Model", _logger),
+                Size = device.TryGetValue("Size", _logger),
+                Caption = device.TryGetValue("Caption", _logger),
+                SerialNumber = device.TryGetValue("SerialNumber", _logger)
             });
         }
 
@@ -253,11 +252,11 @@ namespace Terminal.Sdk.Services
         {
             return TryGetDevice("Win32_BIOS", device => new DeviceBIOS
             {
-                SMBIOSBIOSVersion = device.TryGetValue("SMBIOSBIOSVersion", _logger)?.ToString(),
-                Manufacturer = device.TryGetValue("Manufacturer", _logger)?.ToString(),
-                Name = device.TryGetValue("Name", _logger)?.ToString(),
-                SerialNumber = device.TryGetValue("SerialNumber", _logger)?.ToString(),
-                Version = device.TryGetValue("Version", _logger)?.ToString()
+                SMBIOSBIOSVersion = device.TryGetValue("SMBIOSBIOSVersion", _logger),
+                Manufacturer = device.TryGetValue("Manufacturer", _logger),
+                Name = device.TryGetValue("Name", _logger),
+                SerialNumber = device.TryGetValue("SerialNumber", _logger),
+                Version = device.TryGetValue("Version", _logger)
             });
         }
 
