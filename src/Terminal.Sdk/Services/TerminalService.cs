@@ -121,21 +121,21 @@ namespace Terminal.Sdk.Services
                         {
                             try
                             {
-                                var tokenExpirationDate = data.CreatedAt.AddSeconds(data.RelativeExpiration);
+                                var expirationDate = data.CreatedAt.AddSeconds(data.RelativeExpiration);
                                 DateTimeOffset dateNow = DateTimeOffset.UtcNow;
 
-                                if (tokenExpirationDate < dateNow)
+                                if (expirationDate < dateNow)
                                 {
                                     await TaskCompleteAsync(taskId, TerminalTaskStatus.Failed,
                                        new
                                        {
-                                           message = $"Task received by handler expired. Expiration time: {tokenExpirationDate}, processing time: {dateNow}."
+                                           message = $"Task received by handler expired. Expiration time: {expirationDate}, processing time: {dateNow}."
                                        });
                                     return;
                                 }
 
                                 _logger.Information("Task received. Expiration time: {expirationDate}, processing time: {dateNow}. Data: {@Task}",
-                                    tokenExpirationDate, dateNow, data);
+                                    expirationDate, dateNow, data);
 
                                 handler(data);
                             }
@@ -158,11 +158,6 @@ namespace Terminal.Sdk.Services
         public async Task TaskCompleteAsync<TResult>(Guid taskId, TerminalTaskStatus terminalTaskStatus, TResult result, string filePath = null)
                         where TResult : class
         {
-            var body = new CompleteTaskBody<TResult>()
-            {
-                Status = terminalTaskStatus,
-                Result = result
-            };
             var url = $"{_settings.Server}/api/v1/tasks/{taskId}";
 
             using (var client = new HttpClient())
@@ -286,12 +281,12 @@ namespace Terminal.Sdk.Services
                         _received.OnNext(taskMessage);
                     });
 
-                    var configMessage = result?.Config;
+                    var config = result?.Config;
 
-                    if (configMessage?.Key == componentName)
+                    if (config?.Key == componentName)
                     {
                         var eventMessage = JsonConvert.SerializeObject(
-                           new { method = "update_config", data = result?.Config }
+                           new { method = "update_config", data = config }
                         );
 
                         _received.OnNext(eventMessage);
