@@ -92,8 +92,9 @@ namespace Terminal.Sdk.Services
             _received
                 .AsObservable()
                 .Where(text => TryDeserialize<TerminalMessage>(text)?.Method == "update_config")
-                .Where(text => TryDeserialize<TerminalMessage<UpdateConfig<TConfig>>>(text)?.Data != null)
-                .Select(text => JsonConvert.DeserializeObject<TerminalMessage<UpdateConfig<TConfig>>>(text).Data.Data)
+                .Select(text => TryDeserialize<TerminalMessage<UpdateConfig<TConfig>>>(text)?.Data)
+                .Where(update => update != null)
+                .Select(update => update.Data)
                 .Subscribe(item =>
                 {
                     _logger.Information("Config received: {@Config}", item);
